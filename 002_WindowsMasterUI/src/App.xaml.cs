@@ -16,7 +16,7 @@ using Microsoft.WIC.WindowsMaster.AntiHack.Services;
 using Microsoft.WIC.WindowsMaster.Common.Extensions;
 using Microsoft.WIC.WindowsMaster.Common.Interfaces;
 using Microsoft.WIC.WindowsMaster.Common.Models;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using PInvoke;
 using WinRT;
 using System.Threading;
@@ -51,9 +51,9 @@ namespace WindowsMasterUI
         /// </summary>
         public App()
         {
-            _logger = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ILogger<App>>();
-            _telemetryClient = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<TelemetryClient>();
-            _commandLineOptions = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<CommandLineOptions>();
+            _logger = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ILogger<App>>();
+            _telemetryClient = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<TelemetryClient>();
+            _commandLineOptions = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<CommandLineOptions>();
 
             _currentProcess = Process.GetCurrentProcess();
 
@@ -75,7 +75,7 @@ namespace WindowsMasterUI
             // Every IInitializable singleton is run here, and All stops at the first one that
             // returns false, so later ones are then never initialized. An empty set counts as
             // success.
-            bool initialized = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetSingletons<IInitializable>().All(x => x.Initialize());
+            bool initialized = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetSingletons<IInitializable>().All(x => x.Initialize());
 
             m_window = new MainWindow();
             // The native HWND is read before any sizing, because SetWindowSize and
@@ -106,10 +106,10 @@ namespace WindowsMasterUI
                 Task.Run(InitializeAntiHackRuleInfos);
                 LaunchNotificationExe();
 
-                _antiHackService = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackService>();
+                _antiHackService = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackService>();
                 Task.Run(()=> _antiHackService.InitModelData());
 
-                _activationHandler = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ActivationHandler>();
+                _activationHandler = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ActivationHandler>();
                 var currentInstance = AppInstance.GetCurrent();
                 var activatedEventArgs = currentInstance.GetActivatedEventArgs();
 
@@ -215,8 +215,8 @@ namespace WindowsMasterUI
 
         private void InitializeAntiHackRuleInfos()
         {
-            var clientService = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackClientService>();
-            var ruleSets = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackRuleSets>();
+            var clientService = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackClientService>();
+            var ruleSets = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackRuleSets>();
             clientService.ApplyAntiHackRuleInfos(ruleSets.GetAntiHackRuleSets());
         }
 

@@ -13,8 +13,8 @@ using Microsoft.WIC.WindowsMaster.Common.Extensions;
 using Microsoft.WIC.WindowsMaster.Common.Interfaces;
 using Microsoft.WIC.WindowsMaster.AntiHack.Client;
 using Microsoft.WIC.WindowsMaster.AntiHack;
-using Microsoft.Toolkit.Mvvm.Messaging;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using PInvoke;
 using WinRT;
 using Microsoft.ApplicationInsights;
@@ -28,7 +28,7 @@ namespace WindowsMasterUI
 
         public MainWindow()
         {
-            _activationHandler = Microsoft.Toolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ActivationHandler>();
+            _activationHandler = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ActivationHandler>();
             // The style is changed before InitializeComponent. Hwnd is presumed to exist already
             // in BaseWindow, since GetWindowLong is called on it here.
             SetWindowSizeFixed();

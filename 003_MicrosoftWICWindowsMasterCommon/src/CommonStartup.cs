@@ -1,4 +1,4 @@
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.WIC.WindowsMaster.Common.Extensions;
 using Microsoft.WIC.WindowsMaster.Common.Interfaces;
 using System.Diagnostics;

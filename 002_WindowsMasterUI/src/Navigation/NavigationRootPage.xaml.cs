@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.Toolkit.Mvvm.DependencyInjection;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.WIC.WindowsMaster.Boost.Services;
 using Microsoft.WIC.WindowsMaster.SystemUpdate.ViewModels;
 using Microsoft.WIC.WindowsMaster.Common.Navigation;
