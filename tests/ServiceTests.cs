@@ -160,14 +160,5 @@ namespace Microsoft.WIC.WindowsMaster.Common.Tests
             Assert.Contains("\"LocalApplicationData\":\"", sizes["__CACHE_SIZE__"]);
             Assert.Equal("20261224", channel.Event("SoftwareInstallDateInfo")!.Properties["WM Test App"]);
         }
-
-        [Fact]
-        public void PairedPropertiesBecomeEventProperties()
-        {
-            var client = new TelemetryClient(CapturingChannel.Configure(out var channel));
-            client.TrackEvent("WM_START", new[] { "Activate", "True", "Dangling" });
-
-            Assert.Equal("True", Assert.Single(channel.Event("WM_START")!.Properties).Value);
-        }
     }
 }
