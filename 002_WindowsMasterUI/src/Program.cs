@@ -6,27 +6,10 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.WIC.Common;
-using Microsoft.WIC.CommonLibs;
-using Microsoft.WIC.CommonLibs.Log;
-using Microsoft.WIC.CommonLibs.Schema;
-using Microsoft.WIC.WindowsMaster.Boost.Models;
 using Microsoft.WIC.WindowsMaster.Common.Extensions;
-using Microsoft.WIC.WindowsMaster.Common.LocalDb;
-using Microsoft.WIC.WindowsMaster.Common.Logging;
-using Microsoft.WIC.WindowsMaster.Common.Logging.Filters;
 using Microsoft.WIC.WindowsMaster.Common.Models;
 using Microsoft.WIC.WindowsMaster.Common.Navigation;
-using Microsoft.WIC.WindowsMaster.Common.Services.AntiHack;
-using Microsoft.WIC.WindowsMaster.Common.Services.BasicService;
-using Microsoft.WIC.WindowsMaster.Common.Services.Boost;
-using Microsoft.WIC.WindowsMaster.Common.Shell;
-using Microsoft.WIC.WindowsMaster.Common.Utils;
-using Microsoft.WIC.WindowsMaster.ModuleBase;
-using Microsoft.WIC.WindowsMaster.Proto.AntiHackService;
 using Microsoft.WIC.WindowsMaster.Proto.BasicService;
-using Microsoft.WIC.WindowsMaster.Proto.BoostService;
-using Microsoft.WIC.WindowsMaster.Setting.Services;
-using Microsoft.WIC.WindowsMaster.Setting.Utils;
 using Microsoft.Win32;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Windows.ApplicationModel.DynamicDependency;
@@ -213,7 +196,7 @@ public static partial class Program
             {
                 // The first argument is the packed major/minor version of the Windows App SDK to
                 // bootstrap, and hr reports the failure instead of an exception.
-                Bootstrap.TryInitialize(0x00010000, "", out var hr);
+                Bootstrap.TryInitialize(0x00010008, "", out var hr);
                 if (hr != 0)
                 {
                     Marshal.ThrowExceptionForHR(hr);
@@ -456,8 +439,7 @@ public static partial class Program
         var names = regKey.GetSubKeyNames();
         names.ForEach(name =>
         {
-            // The subkey name is used exactly as it is written here.
-            var urlPath = name + @"\Capabilties\UrlAssociations";
+            var urlPath = name + @"\Capabilities\UrlAssociations";
             using var regUrl = regKey.OpenSubKey(urlPath, false);
             var progId = (string)regUrl?.GetValue(protocol);
             if (progId != null)
