@@ -78,7 +78,7 @@ namespace WindowsMasterUI.Navigation
                     // A ContentDialog must have the page's XamlRoot before it is shown, so that it
                     // opens over this window.
                     contenDialog.XamlRoot = XamlRoot;
-                    contenDialog.ShowAsync().GetResults();
+                    _ = contenDialog.ShowAsync();
                 }
                     
             }

@@ -1,0 +1,6 @@
+namespace Microsoft.WIC.WindowsMaster.Boost.Services
+{
+    public class BoostService
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Microsoft.WIC.WindowsMaster.SystemUpdate.ViewModels
+{
+    public class SystemUpdateViewModel
+    {
+    }
+}
