@@ -23,7 +23,7 @@ namespace Microsoft.WIC.WindowsMaster.Setting.Views
             CloseButtonText = "取消";
             Content = new StackPanel { Children = { selfStart, autoUpdate, experienceImprovement } };
 
-            Opening += (sender, e) =>
+            Opened += (sender, e) =>
             {
                 var settings = profiles.Get<Settings>() ?? new Settings();
                 selfStart.IsOn = settings.SelfStart;
