@@ -32,10 +32,10 @@ namespace Microsoft.WIC.Common
             _trayIcon = new TrayIconWithContextMenu
             {
                 Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath).Handle,
-                ToolTip = "微软电脑管家",
+                ToolTip = "WindowsMaster",
                 ContextMenu = new PopupMenu()
             };
-            string[] items = ["防劫持", "打开主界面", "专注模式", null, "退出"];
+            string[] items = ["防劫持", "手动查杀", "专注模式", null, "退出"];
             for (var i = 0; i < items.Length; i++)
             {
                 var index = i;
