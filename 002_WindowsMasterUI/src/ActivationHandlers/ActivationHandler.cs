@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.WIC.WindowsMaster.AntiHack;
 using Microsoft.WIC.WindowsMaster.AntiHack.Client;
@@ -33,6 +34,8 @@ namespace Microsoft.WIC.WindowsMaster.ActivationHandlers
         private readonly DialogManagerViewModel _dialogManagerViewModel;
         private readonly AntiHackClientService _antiHackClientService;
         private readonly AntiHackRuleSets _antiHackRuleSets;
+        // First resolved in MainWindow's constructor: the UI thread, where Handle must run.
+        private readonly DispatcherQueue _dispatcherQueue = DispatcherQueue.GetForCurrentThread();
 
         public ActivationHandler(ILogger<ActivationHandler> logger, DialogManagerViewModel dialogManagerViewModel,
             AntiHackClientService antiHackClientService, AntiHackRuleSets antiHackRuleSets)
@@ -49,14 +52,14 @@ namespace Microsoft.WIC.WindowsMaster.ActivationHandlers
                 && activatedEventArgs.Data is IProtocolActivatedEventArgs protocol)
             {
                 var parts = protocol.Uri.AbsolutePath.Split('/', 2);
-                Handle(parts.Length == 2 && Enum.TryParse<HandleType>(parts[0], true, out var type)
+                _dispatcherQueue.TryEnqueue(() => Handle(parts.Length == 2 && Enum.TryParse<HandleType>(parts[0], true, out var type)
                     ? new HandleArgs { Type = type, Parameter = parts[1] }
-                    : null);
+                    : null));
             }
             else if (activatedEventArgs.Data is ILaunchActivatedEventArgs launch
                 && new CommandLineOptions(launch.Arguments.Split(' ')).CheckOption("Activate", true))
             {
-                Handle(null);
+                _dispatcherQueue.TryEnqueue(() => Handle(null));
             }
         }
 
