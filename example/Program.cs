@@ -13,7 +13,12 @@ foreach (var option in options.Options)
 Console.WriteLine($"Option self-start: {options.CheckOption("self-start")}");
 
 var profiles = new UserProfileService(NullLogger<UserProfileService>.Instance);
-profiles.Initialize();
+if (!profiles.Initialize())
+{
+    // The program shows its exit dialog here.
+    Console.WriteLine("Preferences could not be read");
+    Environment.Exit(1);
+}
 var settings = profiles.Get<Settings>()!;
 Console.WriteLine($"Preferences: SelfStart={settings.SelfStart} AutoUpdate={settings.AutoUpdate}");
 settings.SelfStart = options.CheckOption("self-start", !settings.SelfStart);

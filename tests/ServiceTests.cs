@@ -123,6 +123,10 @@ namespace Microsoft.WIC.WindowsMaster.Common.Tests
             Assert.False(second.Get<Settings>()!.AutoUpdate);
             Assert.Equal("accepted", second.Get<Settings>()!.Privacy);
             Assert.Null(second.Get<CommandLineOptions>());
+
+            var saved = File.ReadAllText(file);
+            File.WriteAllText(file, saved.Replace("\"AutoUpdate\": false", "\"AutoUpdate\": \"maybe\""));
+            Assert.False(new UserProfileService(NullLogger<UserProfileService>.Instance).Reload());
         }
     }
 

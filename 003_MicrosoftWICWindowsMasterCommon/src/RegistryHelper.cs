@@ -8,7 +8,7 @@ namespace Microsoft.WIC.WindowsMaster.Common
     /// Wraps existing methods around RegistryKey, with some defaults added
     /// Extendable class for managing Windows Registry
     /// </summary>
-    public class RegistryHelper
+    public class RegistryHelper : IDisposable
     {
         readonly RegistryKey _root;
         readonly string _baseKey;
@@ -113,8 +113,14 @@ namespace Microsoft.WIC.WindowsMaster.Common
             }
             catch (InvalidCastException)
             {
-                // Try to delete the error value in the registry
-                _subkey!.DeleteValue(name);
+                // Try to delete the error value in the registry; a read-only key keeps it
+                try
+                {
+                    _subkey!.DeleteValue(name);
+                }
+                catch (Exception)
+                {
+                }
             }
             catch (Exception)
             {
@@ -175,6 +181,15 @@ namespace Microsoft.WIC.WindowsMaster.Common
         public void Flush()
         {
             _subkey!.Flush();
+        }
+
+        /// <summary>
+        /// Closes the current Registry Key and its hive
+        /// </summary>
+        public void Dispose()
+        {
+            _subkey?.Dispose();
+            _root.Dispose();
         }
 
         /// <summary>

@@ -74,7 +74,9 @@ namespace Microsoft.WIC.WindowsMaster.Common
                 using StreamReader reader = new(_profliePath, Encoding.UTF8);
                 var content = reader.ReadToEnd();
 
-                ExtractJson(content);
+                // A file that cannot be parsed is reported, so that it is not overwritten with a
+                // partial profile.
+                return ExtractJson(content);
             }
 
             return true;
@@ -116,7 +118,7 @@ namespace Microsoft.WIC.WindowsMaster.Common
             }
         }
 
-        void ExtractJson(string json)
+        bool ExtractJson(string json)
         {
             try
             {
@@ -140,7 +142,9 @@ namespace Microsoft.WIC.WindowsMaster.Common
             }
             catch
             {
+                return false;
             }
+            return true;
         }
 
         void SaveToFile()

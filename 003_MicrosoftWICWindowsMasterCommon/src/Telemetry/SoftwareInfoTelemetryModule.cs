@@ -187,7 +187,8 @@ namespace Microsoft.WIC.WindowsMaster.Common.Telemetry
                 {
                     foreach (string name in uninstallKey.GetSubKeyNames())
                     {
-                        SoftwareInfo info = new(uninstallKey.OpenSubKey(name));
+                        using var programKey = uninstallKey.OpenSubKey(name);
+                        SoftwareInfo info = new(programKey);
 
                         // TryAdd keeps the first program seen under each name, so later duplicates
                         // are silently skipped.

@@ -43,7 +43,7 @@ namespace Microsoft.WIC.WindowsMaster.AntiHack.Client
                         RegistryValueKind.QWord => long.Parse(rule.Value),
                         _ => throw new ArgumentException($"Unsupported value type {rule.ValueType}")
                     };
-                    var key = new RegistryHelper(hive, path[1]);
+                    using var key = new RegistryHelper(hive, path[1]);
                     key.Set(rule.ValueName, kind, value);
                     key.Flush();
                 }
