@@ -204,6 +204,7 @@ namespace WindowsMasterUI
             _notificationProcess.Exited += (s, e) => 
             {
                 _telemetryClient.TrackEvent("WM_App_NotificationExited", new[] { "ExitCode", _notificationProcess.ExitCode.ToString() });
+                _notificationProcess.Dispose();
                 // The Exited handler runs on a pool thread. The 2-second delay limits restart
                 // churn when the helper keeps crashing, and each restart kills any stray instance
                 // again.

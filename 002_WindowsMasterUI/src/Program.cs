@@ -464,7 +464,7 @@ public static partial class Program
 
     /// <summary>
     /// Returns the executable path from the progId's open command, with environment variables
-    /// expanded, or null when no command key exists.
+    /// expanded, or null when no command key or no command exists.
     /// </summary>
     private static string GetCommandPath(string progId)
     {
@@ -476,6 +476,10 @@ public static partial class Program
         }
 
         var command = (string)regCmd.GetValue("");
+        if (command == null)
+        {
+            return null;
+        }
 
         // Get first token
         var regex = new Regex("\"([^\"]+exe)\"", RegexOptions.IgnoreCase);
