@@ -23,14 +23,14 @@ namespace Microsoft.WIC.WindowsMaster.Common
 
         readonly ILogger<UserProfileService> _logger;
         readonly ConcurrentDictionary<string, object> _profiles;
-        readonly string _profliePath;
+        readonly string _profilePath;
         readonly Mutex _profileLock;
 
         public UserProfileService(ILogger<UserProfileService> logger)
         {
             _profiles = new ConcurrentDictionary<string, object>();
             _logger = logger;
-            _profliePath = Path.Combine(CommonExtensions.GetLocalAppDataPath(), PREFERENCES_FILE_NAME);
+            _profilePath = Path.Combine(CommonExtensions.GetLocalAppDataPath(), PREFERENCES_FILE_NAME);
             // An unnamed Mutex only serializes writers in this process and must be released on the
             // thread that took it.
             _profileLock = new Mutex();
@@ -44,7 +44,7 @@ namespace Microsoft.WIC.WindowsMaster.Common
         public bool Reload()
         {
             // Copy default preferences file from common library resource and parse json
-            if (!File.Exists(_profliePath))
+            if (!File.Exists(_profilePath))
             {
                 // On first run the embedded default preferences are parsed and written out; any
                 // failure leaves the profile empty and still returns true.
@@ -71,7 +71,7 @@ namespace Microsoft.WIC.WindowsMaster.Common
             // Parse user preferences json
             else
             {
-                using StreamReader reader = new(_profliePath, Encoding.UTF8);
+                using StreamReader reader = new(_profilePath, Encoding.UTF8);
                 var content = reader.ReadToEnd();
 
                 // A file that cannot be parsed is reported, so that it is not overwritten with a
@@ -156,7 +156,7 @@ namespace Microsoft.WIC.WindowsMaster.Common
                 // The dictionary serializes as an object keyed by class name, the same shape
                 // ExtractJson reads back.
                 string json = JsonConvert.SerializeObject(_profiles, Formatting.Indented);
-                File.WriteAllText(_profliePath, json, Encoding.UTF8);
+                File.WriteAllText(_profilePath, json, Encoding.UTF8);
             }
             finally
             {

@@ -174,8 +174,8 @@ namespace Microsoft.WIC.WindowsMaster.Common.Telemetry
                 queryPath.Add(new(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"));
             }
 
-            Dictionary<string, string> map = new();
-            Dictionary<string, string> map2 = new();
+            Dictionary<string, string> sizeMap = new();
+            Dictionary<string, string> installDateMap = new();
 
             foreach (var pair in queryPath)
             {
@@ -192,10 +192,10 @@ namespace Microsoft.WIC.WindowsMaster.Common.Telemetry
 
                         // TryAdd keeps the first program seen under each name, so later duplicates
                         // are silently skipped.
-                        map2.TryAdd(info.name, info.installDate);
+                        installDateMap.TryAdd(info.name, info.installDate);
                         info.BuildSize();
                         // The size is stored as a string, and -1 means no usable install folder.
-                        map.TryAdd(info.name, info.size.ToString());
+                        sizeMap.TryAdd(info.name, info.size.ToString());
                     }
                 }
             }
@@ -213,10 +213,10 @@ namespace Microsoft.WIC.WindowsMaster.Common.Telemetry
             // All cache-folder sizes are packed into one property, keyed by folder enum name. If
             // an installed program is itself named "__CACHE_SIZE__", TryAdd keeps that program's
             // entry instead.
-            map.TryAdd("__CACHE_SIZE__", SoftwareInfoHelper.EncodeMap(cacheMap));
+            sizeMap.TryAdd("__CACHE_SIZE__", SoftwareInfoHelper.EncodeMap(cacheMap));
 
-            client.TrackEvent("SoftwareCacheInfo", map);
-            client.TrackEvent("SoftwareInstallDateInfo", map2);
+            client.TrackEvent("SoftwareCacheInfo", sizeMap);
+            client.TrackEvent("SoftwareInstallDateInfo", installDateMap);
             // Flush runs at the end of the one-shot timer callback so the events are sent without
             // waiting for the next batch.
             client.Flush();
