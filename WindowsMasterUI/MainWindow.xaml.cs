@@ -24,7 +24,7 @@ namespace WindowsMasterUI
     public sealed partial class MainWindow : Microsoft.WIC.Common.BaseWindow
     {
         private readonly ActivationHandler _activationHandler;
-        private ContentDialog _setingHomePage;
+        private ContentDialog _settingHomeDialog;
 
         public MainWindow()
         {
@@ -88,9 +88,9 @@ namespace WindowsMasterUI
             // The settings dialog is created once and reused. It opens only when no other
             // DialogWindow dialog is shown, because WinUI allows one ContentDialog at a time per
             // XamlRoot.
-            if (_setingHomePage is null)
+            if (_settingHomeDialog is null)
             {
-                _setingHomePage = new SettingHomeDialog();
+                _settingHomeDialog = new SettingHomeDialog();
             }
             if (DialogWindow.OpenedDialog != null)
             {
@@ -103,8 +103,8 @@ namespace WindowsMasterUI
             DialogWindow.OpenedDialog?.Hide();
             // A ContentDialog needs a XamlRoot before ShowAsync, and it takes the window's root
             // here.
-            _setingHomePage.XamlRoot = TitleBarDragRegion.XamlRoot;
-            await _setingHomePage.ShowAsync();
+            _settingHomeDialog.XamlRoot = TitleBarDragRegion.XamlRoot;
+            await _settingHomeDialog.ShowAsync();
         }
 
         private void MinimizeButton_Click(object sender, RoutedEventArgs e)

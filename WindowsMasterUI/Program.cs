@@ -421,12 +421,12 @@ public static partial class Program
 
         // Stale registrations of the same protocol that point at other executable paths are
         // removed before registering, so ms-wm links open this copy.
-        RemoveIlegalRegisteredActivation("ms-wm", exePath);
+        RemoveIllegalRegisteredActivation("ms-wm", exePath);
         ActivationRegistrationManager.RegisterForProtocolActivation(
             "ms-wm", iconPath, "微软电脑管家", exePath);
     }
 
-    private static void RemoveIlegalRegisteredActivation(string protocol, string exePath)
+    private static void RemoveIllegalRegisteredActivation(string protocol, string exePath)
     {
         const string applicationsPath = 
             @"SOFTWARE\Microsoft\WindowsAppRuntimeApplications";

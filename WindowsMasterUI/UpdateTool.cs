@@ -10,21 +10,21 @@ public static class UpdateTool
   /// </summary>
   public static bool onShowUpdateDialog(string title, string description)
   {
-    var updateButtton = new TaskDialogButton("是", true, true);
-    var cancelButtton = new TaskDialogButton("否", true, true);
-    var bugDialog = new TaskDialogPage
+    var updateButton = new TaskDialogButton("是", true, true);
+    var cancelButton = new TaskDialogButton("否", true, true);
+    var updateDialog = new TaskDialogPage
     {
       Caption = title,
       Heading = description,
       AllowCancel = false,
-      Buttons = { cancelButtton, updateButtton },
-      DefaultButton = updateButtton
+      Buttons = { cancelButton, updateButton },
+      DefaultButton = updateButton
     };
 
     // Visual styles must be enabled, because TaskDialog requires the newer common controls.
     Application.EnableVisualStyles();
-    var dResult = TaskDialog.ShowDialog(bugDialog);
-    if (dResult == updateButtton)
+    var result = TaskDialog.ShowDialog(updateDialog);
+    if (result == updateButton)
     {
       return true;
     }

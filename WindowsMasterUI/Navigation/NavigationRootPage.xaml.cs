@@ -33,7 +33,7 @@ namespace WindowsMasterUI.Navigation
             _systemUpdateViewModel = Ioc.Default.GetRequiredService<SystemUpdateViewModel>();
 
             NavigationViewModel = Ioc.Default.GetRequiredService<NavigationViewModel>();
-            NavigationViewModel.PropertyChanged += OnSelectedNaviagtionItemChange;
+            NavigationViewModel.PropertyChanged += OnSelectedNavigationItemChange;
             
             DialogManagerViewModel = Ioc.Default.GetRequiredService<DialogManagerViewModel>();
             DialogManagerViewModel.PropertyChanged += OnSelectedDialogItemChange;
@@ -56,7 +56,7 @@ namespace WindowsMasterUI.Navigation
             NavigateToDefaultPage();
         }
 
-        private void OnSelectedNaviagtionItemChange(object sender, PropertyChangedEventArgs e)
+        private void OnSelectedNavigationItemChange(object sender, PropertyChangedEventArgs e)
         {
             // Other property changes on the view model are ignored. The null check covers a
             // selection change raised before InitializeComponent has created the frame.
@@ -69,16 +69,16 @@ namespace WindowsMasterUI.Navigation
         {
             if (e.PropertyName == nameof(DialogManagerViewModel.SelectedDialogItem))
             {
-                var contenDialog = (ContentDialog)Ioc.Default.GetService(DialogManagerViewModel.SelectedDialogItem.DialogType);
+                var contentDialog = (ContentDialog)Ioc.Default.GetService(DialogManagerViewModel.SelectedDialogItem.DialogType);
                 
                 // GetService returns null for a dialog type that is not registered, and that
                 // request is skipped.
-                if (contenDialog != null)
+                if (contentDialog != null)
                 {
                     // A ContentDialog must have the page's XamlRoot before it is shown, so that it
                     // opens over this window.
-                    contenDialog.XamlRoot = XamlRoot;
-                    _ = contenDialog.ShowAsync();
+                    contentDialog.XamlRoot = XamlRoot;
+                    _ = contentDialog.ShowAsync();
                 }
                     
             }
