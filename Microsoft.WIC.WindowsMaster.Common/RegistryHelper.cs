@@ -163,11 +163,11 @@ namespace Microsoft.WIC.WindowsMaster.Common
             // Dynamic dispatch picks the TypeToRegistryValueKind overload from the runtime type; a
             // type with no overload, such as bool, throws here, outside the try, so it is not
             // turned into false.
-            dynamic e = TypeToRegistryValueKind((dynamic)value!);
+            dynamic kind = TypeToRegistryValueKind((dynamic)value!);
             try
             {
                 // The kind stays dynamic, so this call is bound at run time as well.
-                return Set<T>(name, e, value);
+                return Set<T>(name, kind, value);
             }
             catch
             {

@@ -123,7 +123,7 @@ namespace Microsoft.WIC.WindowsMaster.Common
             try
             {
                 var jsonObject = JsonConvert.DeserializeObject<dynamic>(json);
-                foreach (dynamic item in (jsonObject as dynamic))
+                foreach (dynamic item in jsonObject)
                 {
                     // Each top-level JSON property names a class in this assembly, matched
                     // ignoring case; unknown names are skipped.
