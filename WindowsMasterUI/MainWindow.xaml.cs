@@ -96,10 +96,6 @@ namespace WindowsMasterUI
             {
                 return;
             }
-            if (DialogWindow.OpenedDialog != null)
-            {
-                return;
-            }
             DialogWindow.OpenedDialog?.Hide();
             // A ContentDialog needs a XamlRoot before ShowAsync, and it takes the window's root
             // here.

@@ -244,11 +244,11 @@ public static partial class Program
         // The higher integrity level process cannot duplicate the token with fewer
         // rights. Use manual defined rights instead of TokenAccess.TOKEN_ALL_ACCESS.
         var tokenAccessRights =
-            (uint)(TokenQuery |
-                   TokenAssignPrimary |
-                   TokenDuplicate |
-                   TokenAdjustDefault |
-                   TokenAdjustSessionId);
+            TokenQuery |
+            TokenAssignPrimary |
+            TokenDuplicate |
+            TokenAdjustDefault |
+            TokenAdjustSessionId;
         // CreateProcessWithTokenW needs a primary token, so the shell token is duplicated as
         // TokenPrimary.
         if (!AdvApi32.DuplicateTokenEx(shellToken, (Kernel32.ACCESS_MASK)tokenAccessRights,
