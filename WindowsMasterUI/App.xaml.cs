@@ -51,9 +51,9 @@ namespace WindowsMasterUI
         /// </summary>
         public App()
         {
-            _logger = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ILogger<App>>();
-            _telemetryClient = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<TelemetryClient>();
-            _commandLineOptions = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<CommandLineOptions>();
+            _logger = Ioc.Default.GetRequiredService<ILogger<App>>();
+            _telemetryClient = Ioc.Default.GetRequiredService<TelemetryClient>();
+            _commandLineOptions = Ioc.Default.GetRequiredService<CommandLineOptions>();
 
             _currentProcess = Process.GetCurrentProcess();
 
@@ -75,7 +75,7 @@ namespace WindowsMasterUI
             // Every IInitializable singleton is run here, and All stops at the first one that
             // returns false, so later ones are then never initialized. An empty set counts as
             // success.
-            bool initialized = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetSingletons<IInitializable>().All(x => x.Initialize());
+            bool initialized = Ioc.Default.GetSingletons<IInitializable>().All(x => x.Initialize());
 
             m_window = new MainWindow();
             // The native HWND is read before any sizing, because SetWindowSize and
@@ -106,10 +106,10 @@ namespace WindowsMasterUI
                 Task.Run(InitializeAntiHackRuleInfos);
                 LaunchNotificationExe();
 
-                _antiHackService = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackService>();
+                _antiHackService = Ioc.Default.GetRequiredService<AntiHackService>();
                 Task.Run(()=> _antiHackService.InitModelData());
 
-                _activationHandler = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ActivationHandler>();
+                _activationHandler = Ioc.Default.GetRequiredService<ActivationHandler>();
                 var currentInstance = AppInstance.GetCurrent();
                 var activatedEventArgs = currentInstance.GetActivatedEventArgs();
 
@@ -216,8 +216,8 @@ namespace WindowsMasterUI
 
         private void InitializeAntiHackRuleInfos()
         {
-            var clientService = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackClientService>();
-            var ruleSets = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<AntiHackRuleSets>();
+            var clientService = Ioc.Default.GetRequiredService<AntiHackClientService>();
+            var ruleSets = Ioc.Default.GetRequiredService<AntiHackRuleSets>();
             clientService.ApplyAntiHackRuleInfos(ruleSets.GetAntiHackRuleSets());
         }
 

@@ -28,7 +28,7 @@ namespace WindowsMasterUI
 
         public MainWindow()
         {
-            _activationHandler = CommunityToolkit.Mvvm.DependencyInjection.Ioc.Default.GetRequiredService<ActivationHandler>();
+            _activationHandler = Ioc.Default.GetRequiredService<ActivationHandler>();
             // The style is changed before InitializeComponent. Hwnd is presumed to exist already
             // in BaseWindow, since GetWindowLong is called on it here.
             SetWindowSizeFixed();
@@ -48,11 +48,11 @@ namespace WindowsMasterUI
 
         private void SetWindowSizeFixed()
         {
-            int style = PInvoke.User32.GetWindowLong(Hwnd, User32.WindowLongIndexFlags.GWL_STYLE);
+            int style = User32.GetWindowLong(Hwnd, User32.WindowLongIndexFlags.GWL_STYLE);
             // Removing WS_THICKFRAME turns off border resizing, which keeps the fixed layout sizes
             // valid.
             style &= ~(int)User32.SetWindowLongFlags.WS_THICKFRAME;
-            PInvoke.User32.SetWindowLong(Hwnd, PInvoke.User32.WindowLongIndexFlags.GWL_STYLE, (User32.SetWindowLongFlags)style);
+            User32.SetWindowLong(Hwnd, User32.WindowLongIndexFlags.GWL_STYLE, (User32.SetWindowLongFlags)style);
         }
 
         public void SetCustomTitleBar()

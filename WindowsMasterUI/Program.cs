@@ -278,10 +278,10 @@ public static partial class Program
         args.Append("--Unelevated=True")
             .Skip(1).Aggregate(commandline, (sb, arg) => sb.Append(' ').Append(quote).Append(arg).Append(quote));
 
-        PInvoke.Kernel32.PROCESS_INFORMATION process = new();
-        PInvoke.Kernel32.STARTUPINFO si = new()
+        Kernel32.PROCESS_INFORMATION process = new();
+        Kernel32.STARTUPINFO si = new()
         {
-            cb = Marshal.SizeOf<PInvoke.Kernel32.STARTUPINFO>()
+            cb = Marshal.SizeOf<Kernel32.STARTUPINFO>()
         };
 
         // Start the process on the user desktop
